@@ -174,7 +174,13 @@ namespace ReaderFlow.DiscordBridge {
                     input.ReadTimeout = timeoutMilliseconds;
                 }
                 while (offset < buffer.Length) {
-                    int read = input.Read(buffer, offset, buffer.Length - offset);
+                    // Waited on rather than read directly, since a pipe reports no timeout support
+                    // and its read would otherwise block for good.
+                    IAsyncResult pending = input.BeginRead(buffer, offset, buffer.Length - offset, null, null);
+                    if (!pending.AsyncWaitHandle.WaitOne(timeoutMilliseconds)) {
+                        throw new TimeoutException("Discord IPC response timed out.");
+                    }
+                    int read = input.EndRead(pending);
                     if (read <= 0) {
                         throw new EndOfStreamException("Discord IPC response ended early.");
                     }

@@ -5,6 +5,7 @@ using System.IO;
 using System.IO.Pipes;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using Xunit;
 
@@ -63,6 +64,15 @@ namespace ReaderFlow.DiscordBridge.Tests {
         public void ConnectFailsOnABadHandshakeReply(string reply, int padding, string error) {
             using (new Peer(reply + new string(' ', padding))) {
                 Assert.Equal(new[] { "{\"ok\":false,\"error\":\"" + error + "\"}" }, Run("{\"command\":\"connect\"}"));
+            }
+        }
+
+        [Fact]
+        public void ConnectTimesOutWhenThePeerNeverAnswers() {
+            using (new Peer()) {
+                Task<string[]> run = Task.Run(() => Run("{\"command\":\"connect\"}"));
+                Assert.True(run.Wait(10000));
+                Assert.Equal(new[] { "{\"ok\":false,\"error\":\"Discord IPC response timed out.\"}" }, run.Result);
             }
         }
 
